@@ -13,8 +13,15 @@ namespace Dalvavel.Support
     // 맵토리 스마트메니저 설치본을 받아 조용히 설치하고, 설치됐는지 확인한다.
     internal static class InstallDalvavel
     {
-        private const string Cafe24Base = "https://dalvavel.example/DALVAVEL/newver/smartmanager/";
-        private const string DlBase = "https://dl.dalvavel.example/DALVAVEL/newver/smartmanager/";
+        private static string Cafe24Base
+        {
+            get { return Environment.GetEnvironmentVariable("DALVAVEL_CAFE24_BASE") ?? "https://dalvavel.example/DALVAVEL/newver/smartmanager/"; }
+        }
+
+        private static string DlBase
+        {
+            get { return Environment.GetEnvironmentVariable("DALVAVEL_DL_BASE") ?? "https://dl.dalvavel.example/DALVAVEL/newver/smartmanager/"; }
+        }
 
         private const string SilentArgs = "/VERYSILENT /SUPPRESSMSGBOXES /NORESTART /FORCECLOSEAPPLICATIONS";
 
